@@ -19,6 +19,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost.Tests
         const string FirefoxId = "ellerix4@talronix.com";
         const string Desktop = "TalroNix.ElleRix.Desktop.exe";
         const string Unsupported = "zenriLor Native Messaging Host started in an unsupported way.";
+        const int EndTimeout = 90000; // at exit, Mono may wait out an idle pool thread for up to a minute
 
         // This assembly lies in tests/NativeMessagingHost.Tests/bin/CONFIGURATION/net10.0/
         static readonly DirectoryInfo Output = new DirectoryInfo(AppContext.BaseDirectory);
@@ -36,7 +37,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost.Tests
             Assert.Equal("{\"a\":1}", Receive(host));
             Assert.Equal("{\"b\":2}", Receive(host));
             host.StandardInput.Close();
-            Assert.True(host.WaitForExit(20000));
+            Assert.True(host.WaitForExit(EndTimeout));
             Assert.Equal(0, host.ExitCode);
             host.WaitForExit(); // until the app that the host started has ended and its stderr is read
             Assert.Equal("zenrilor.0 state: ~", appLines.First());
@@ -70,7 +71,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost.Tests
             host.StandardInput.Close();
 
             var alone = Start(Lay(null), Chrome);
-            Assert.True(alone.WaitForExit(20000));
+            Assert.True(alone.WaitForExit(EndTimeout));
             Assert.Equal(0, alone.ExitCode);
             Assert.Equal("", alone.StandardOutput.ReadToEnd());
         }
@@ -104,7 +105,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost.Tests
             File.WriteAllText(Path.Combine(folder, Desktop), "");
             var host = Start(folder, Chrome);
             Send(host, "x");
-            Assert.True(host.WaitForExit(20000));
+            Assert.True(host.WaitForExit(EndTimeout));
             Assert.True(Logged(folder, "StartApp"));
         }
 
@@ -116,7 +117,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost.Tests
                 var host = Start(Lay(Desktop), Chrome);
                 host.StandardInput.BaseStream.Write(BitConverter.GetBytes(length));
                 host.StandardInput.BaseStream.Flush();
-                Assert.True(host.WaitForExit(20000));
+                Assert.True(host.WaitForExit(EndTimeout));
                 Assert.Equal(0, host.ExitCode);
             }
             Assert.Empty(appLines);
