@@ -128,8 +128,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost
                         {
                             appStream = OpenAppStream();
                             if (appStream == null) break;
-                            CancellationToken token = cancellationTokenSource.Token;
-                            Task noWait = ListenAppAsync(toBrowser, appStream, token, () => { appStream = null; });
+                            Task noWait = ListenAppAsync(toBrowser, appStream, cancellationTokenSource.Token, () => { appStream = null; });
                         }
                         await WriteAsync(appStream, message, CancellationToken.None);
                     }
@@ -172,10 +171,8 @@ namespace TalroNix.ElleRix.NativeMessagingHost
             }
             finally
             {
-                var cleanupStream = appStream;
-                appStream = null;
-                cleanupStream.Close();
-                cleanupStream.Dispose();
+                appStream.Close();
+                appStream.Dispose();
                 onAppStreamClosed();
             }
         }
