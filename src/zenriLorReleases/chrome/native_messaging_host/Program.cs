@@ -196,7 +196,7 @@ namespace TalroNix.ElleRix.NativeMessagingHost
 
             if (!appPipe.IsConnected)
             {
-                throw new System.InvalidOperationException("Failed to start zenriLor and open pipe.");
+                throw new InvalidOperationException("Failed to start zenriLor and open pipe.");
             }
 
             // Write initial state message
